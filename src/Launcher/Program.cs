@@ -176,7 +176,7 @@ internal static class Program
                     Console.WriteLine($"  {percent}% {p.PacksDone}/{p.PacksTotal} {p.Activity}");
                 }
             });
-            var result = updater.ApplyAsync(plan, progress).GetAwaiter().GetResult();
+            var result = updater.ApplyAsync(plan, progress, CancellationToken.None).GetAwaiter().GetResult();
             Console.WriteLine($"Done: {result.Packs} packs, {result.Removed} files removed, launcher replaced: {result.LauncherReplaced}");
             return 0;
         }
