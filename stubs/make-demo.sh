@@ -13,6 +13,8 @@ runtime=$game/runtime
 mkdir -p "$runtime"
 
 # --- the launcher, the server, the world and the client (issue 3)
+mkdir -p "$runtime/data"
+[ -f "$runtime/data/world-clean.sqlite3.db" ] || sqlite3 "$runtime/data/world-clean.sqlite3.db" < "$here/world.sql"
 
 # --- world updates and realm events (issue 9)
 
