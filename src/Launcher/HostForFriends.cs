@@ -22,7 +22,12 @@ public static class HostForFriends
     public static void Disable(string runtime) => throw new NotImplementedException(Owed);
     public static void EnableInternet(string runtime) => throw new NotImplementedException(Owed);
     public static void DisableInternet(string runtime) => throw new NotImplementedException(Owed);
-    public static bool IsAllowedListenAddress(string? ip) => throw new NotImplementedException(Owed);
+    /// <summary>The listen address of a hosting server: every address of this PC.</summary>
+    public const string AllAddresses = "0.0.0.0";
+
+    /// <summary>Loopback, or Host for Friends' all-addresses value; anything else, and nothing, is refused.</summary>
+    public static bool IsAllowedListenAddress(string? ip) =>
+        ip == AllAddresses || (IPAddress.TryParse(ip ?? "", out var address) && IPAddress.IsLoopback(address));
     public static Settings LoadSettings(string runtime) => throw new NotImplementedException(Owed);
     public static void SaveSettings(string runtime, Settings settings) => throw new NotImplementedException(Owed);
     public static bool TryParseFriendAddresses(string text, out List<string> friends, out string error) => throw new NotImplementedException(Owed);
