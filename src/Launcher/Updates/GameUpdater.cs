@@ -88,11 +88,11 @@ public sealed partial class GameUpdater
     {
         public int Format { get; set; }
         public string Version { get; set; }
-        public List<string> Components { get; set; }
-        public Dictionary<string, InstalledPack> Packs { get; set; }
-        public List<string> Orphans { get; set; }
-        public List<string> Trash { get; set; }
-        public List<string> PackFolders { get; set; }
+        public List<string> Components { get; set; } = new();
+        public Dictionary<string, InstalledPack> Packs { get; set; } = new();
+        public List<string> Orphans { get; set; } = new();
+        public List<string> Trash { get; set; } = new();
+        public List<string> PackFolders { get; set; } = new();
     }
 
     public sealed class InstalledPack

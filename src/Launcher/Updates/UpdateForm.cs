@@ -214,7 +214,7 @@ internal sealed class UpdateForm : Form
     private static void Restart()
     {
         // Starts the same executable again from its own folder; the caller ends this process.
-        Process.Start(new ProcessStartInfo(Environment.ProcessPath!)
+        Process.Start(new ProcessStartInfo(System.Reflection.Assembly.GetEntryAssembly()!.Location)
         {
             UseShellExecute = false,
             WorkingDirectory = AppContext.BaseDirectory
