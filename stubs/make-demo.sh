@@ -17,6 +17,30 @@ mkdir -p "$runtime/data"
 [ -f "$runtime/data/world-clean.sqlite3.db" ] || sqlite3 "$runtime/data/world-clean.sqlite3.db" < "$here/world.sql"
 
 # --- world updates and realm events (issue 9)
+# Two world update steps in the list's format 1 (WorldUpdates.Load), each with its SHA-256.
+updates=$runtime/world-updates
+mkdir -p "$updates"
+cat > "$updates/1.0.1.sql" <<'SQL'
+INSERT INTO Keep (Name, Realm, OriginalRealm, Level, ClaimedGuildName) VALUES ('Dun Bolg', 3, 3, 4, NULL);
+SQL
+cat > "$updates/1.0.2.sql" <<'SQL'
+CREATE TABLE offline_release_notes (Version TEXT, Note TEXT);
+INSERT INTO offline_release_notes VALUES ('1.0.2', 'The release notes now live in the world.');
+SQL
+sha() { sha256sum "$updates/$1" | cut -d' ' -f1; }
+cat > "$updates/world-updates.json" <<JSON
+{"Format": 1, "Steps": [
+  {"Version": "1.0.1", "File": "1.0.1.sql", "Sha256": "$(sha 1.0.1.sql)"},
+  {"Version": "1.0.2", "File": "1.0.2.sql", "Sha256": "$(sha 1.0.2.sql)"}
+]}
+JSON
+# The realm-event record file (RealmEventRecordStore): Name, Realm, Outcome, StartedUtc, tab-separated.
+mkdir -p "$runtime/server"
+[ -f "$runtime/server/realm-events.txt" ] || printf '%s\t%s\t%s\t%s\n' \
+    'Relic raid on Bledmeer' Albion Victory 2025-03-02T20:40:00Z \
+    'Siege of Dun Crauchon' Midgard Repelled 2025-03-04T19:15:00Z \
+    'Dragon hunt at Dartmoor' Albion Victory 2025-03-06T18:00:00Z \
+    'Defence of Nottmoor' Midgard Running 2025-03-07T21:30:00Z > "$runtime/server/realm-events.txt"
 
 # --- the update source (issue 7)
 
