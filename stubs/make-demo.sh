@@ -1,20 +1,57 @@
 #!/usr/bin/env bash
 # Lays out a demo game folder from the build output and the stand-ins in stubs/ (see README).
-# Usage: stubs/make-demo.sh <game folder> [--modern]   (build first: dotnet build OfflineDaoc.slnx)
+# Usage: stubs/make-demo.sh <game folder> [--modern] [--new-client]   (build first: dotnet build OfflineDaoc.slnx)
+# Run again on a laid-out folder, it copies the newest build and leaves config, world and accounts alone.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 top=$(dirname "$here")
 game=$(mkdir -p "$1" && cd "$1" && pwd)
+shift
 modern=false
-[ "${2:-}" = --modern ] && modern=true
+new_client=false
+for option in "$@"; do
+    case $option in
+        --modern) modern=true ;;
+        --new-client) new_client=true ;;
+        *) echo "Unknown option $option" >&2; exit 2 ;;
+    esac
+done
 launcher=$top/src/Launcher/bin/Debug/net48
 stand=$here/bin/Debug/net10.0
 runtime=$game/runtime
 mkdir -p "$runtime"
 
 # --- the launcher, the server, the world and the client (issue 3)
+# stand_in <folder> <name>: the native stand-in program copied in as <name>, with what it runs on.
+stand_in() {
+    mkdir -p "$1"
+    cp "$stand/Stubs" "$1/$2"
+    cp "$stand/Stubs.dll" "$stand/Stubs.runtimeconfig.json" "$stand/Stubs.deps.json" "$1/"
+}
+cp -r "$launcher"/. "$runtime/"
+stand_in "$runtime/server" CoreServer.exe
+mkdir -p "$runtime/server/config"
+[ -f "$runtime/server/config/serverconfig.xml" ] || cat > "$runtime/server/config/serverconfig.xml" <<'XML'
+<root>
+  <Server>
+    <IP>127.0.0.1</IP>
+    <Port>10300</Port>
+    <UdpPort>10400</UdpPort>
+    <EnableUPnP>False</EnableUPnP>
+    <DBType>SQLITE</DBType>
+    <DBConnectionString>Data Source=../data/opendaoc.sqlite3.db</DBConnectionString>
+  </Server>
+</root>
+XML
 mkdir -p "$runtime/data"
 [ -f "$runtime/data/world-clean.sqlite3.db" ] || sqlite3 "$runtime/data/world-clean.sqlite3.db" < "$here/world.sql"
+stand_in "$runtime/client" connect.exe
+[ -f "$runtime/client/game.dll" ] || echo "Placeholder for the game client's game.dll (see stubs/)." > "$runtime/client/game.dll"
+if $new_client; then
+    stand_in "$game/new-client/runtime" OfflineDAoC.exe
+    mkdir -p "$game/new-client/godot"
+    [ -f "$game/new-client/godot/project.godot" ] || echo "; Placeholder for the new client's Godot project (see stubs/)." > "$game/new-client/godot/project.godot"
+fi
 
 # --- world updates and realm events (issue 9)
 
