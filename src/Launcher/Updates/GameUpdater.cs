@@ -142,27 +142,35 @@ public sealed partial class GameUpdater
     public bool IsInstalled => State.Version != null;
 
     /// <summary>Is the DAoC realm server (CoreServer.exe of this installation) running?</summary>
-    public bool ServerRunning()
+    public bool ServerRunning() => ServerRunning(GameRoot);
+
+    /// <summary>Is the CoreServer.exe of the installation in this game folder running?</summary>
+    public static bool ServerRunning(string gameRoot)
     {
-        var expected = Path.Combine(GameRoot, "runtime", "server", "CoreServer.exe");
+        using var server = ServerProcess(gameRoot);
+        return server != null;
+    }
+
+    /// <summary>The running CoreServer.exe of the installation in this game folder, or null.</summary>
+    public static System.Diagnostics.Process ServerProcess(string gameRoot)
+    {
+        var expected = Path.Combine(gameRoot, "runtime", "server", "CoreServer.exe");
         foreach (var proc in System.Diagnostics.Process.GetProcessesByName("CoreServer"))
         {
-            using (proc)
+            try
             {
-                try
-                {
-                    // Matches on the full path, so a CoreServer from another installation doesn't
-                    // block this one. MainModule can throw for another user's process.
-                    if (string.Equals(proc.MainModule?.FileName, expected, StringComparison.OrdinalIgnoreCase))
-                        return true;
-                }
-                catch
-                {
-                    // without access to the process: decided by the next one
-                }
+                // Matches on the full path, so a CoreServer from another installation doesn't
+                // block this one. MainModule can throw for another user's process.
+                if (string.Equals(proc.MainModule?.FileName, expected, StringComparison.OrdinalIgnoreCase))
+                    return proc;
             }
+            catch
+            {
+                // without access to the process: decided by the next one
+            }
+            proc.Dispose();
         }
-        return false;
+        return null;
     }
 
     private async Task<Manifest> FetchManifestFromAsync(string url, CancellationToken ct)
