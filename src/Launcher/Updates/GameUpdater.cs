@@ -152,7 +152,7 @@ public sealed partial class GameUpdater
     }
 
     /// <summary>The running CoreServer.exe of the installation in this game folder, or null.</summary>
-    public static System.Diagnostics.Process ServerProcess(string gameRoot)
+    public static System.Diagnostics.Process? ServerProcess(string gameRoot)
     {
         var expected = Path.Combine(gameRoot, "runtime", "server", "CoreServer.exe");
         foreach (var proc in System.Diagnostics.Process.GetProcessesByName("CoreServer"))
