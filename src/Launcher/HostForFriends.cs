@@ -44,11 +44,12 @@ public static class HostForFriends
         File.Copy(ConfigPath(runtime), Path.Combine(runtime, "server", "config", "serverconfig.before-host-for-friends.xml"), true);
         Change(runtime, ("IP", AllAddresses));
     }
-    public static void Disable(string runtime) => Change(runtime, ("IP", "127.0.0.1"), ("EnableUPnP", "false"));
-    public static void EnableInternet(string runtime) => Change(runtime, ("EnableUPnP", "true"));
-    public static void DisableInternet(string runtime) => Change(runtime, ("EnableUPnP", "false"));
+    public static void Disable(string runtime) => Change(runtime, ("IP", "127.0.0.1"), ("EnableUPnP", bool.FalseString));
+    public static void EnableInternet(string runtime) => Change(runtime, ("EnableUPnP", bool.TrueString));
+    public static void DisableInternet(string runtime) => Change(runtime, ("EnableUPnP", bool.FalseString));
 
-    // Only the named values change; the rest of the file keeps its text and layout.
+    // Only the named values change; the rest of the file keeps its text and layout. Switches are
+    // written True/False, as the config holds them.
     static void Change(string runtime, params (string Name, string Value)[] values)
     {
         var document = XDocument.Load(ConfigPath(runtime), LoadOptions.PreserveWhitespace);

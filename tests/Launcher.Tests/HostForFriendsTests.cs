@@ -36,7 +36,7 @@ public class HostForFriendsTests : IDisposable
 
         HostForFriends.Disable(_runtime);
         var server = XDocument.Load(Config).Root!.Element("Server")!;
-        Assert.Equal(("127.0.0.1", "false", "SQLITE"), (server.Element("IP")!.Value, server.Element("EnableUPnP")!.Value, server.Element("DBType")!.Value));
+        Assert.Equal(("127.0.0.1", "False", "SQLITE"), (server.Element("IP")!.Value, server.Element("EnableUPnP")!.Value, server.Element("DBType")!.Value));
         Assert.Equal(new HostForFriends.State(false, 10330, 10430, true, false), HostForFriends.Read(_runtime));
     }
 
