@@ -48,14 +48,14 @@ public static class HostForFriends
     public static void EnableInternet(string runtime) => Change(runtime, ("EnableUPnP", bool.TrueString));
     public static void DisableInternet(string runtime) => Change(runtime, ("EnableUPnP", bool.FalseString));
 
-    // Only the named values change; the rest of the file keeps its text and layout. Switches are
-    // written True/False, as the config holds them.
+    // Only the named values change; the rest of the file keeps its text and layout (no declaration
+    // or byte order mark is added). Switches are written True/False, as the config holds them.
     static void Change(string runtime, params (string Name, string Value)[] values)
     {
         var document = XDocument.Load(ConfigPath(runtime), LoadOptions.PreserveWhitespace);
         var server = Server(document);
         foreach (var (name, value) in values) server.SetElementValue(name, value);
-        document.Save(ConfigPath(runtime), SaveOptions.DisableFormatting);
+        File.WriteAllText(ConfigPath(runtime), document.Declaration + document.ToString(SaveOptions.DisableFormatting));
     }
     static XElement Server(XDocument document) =>
         document.Root?.Element("Server") ?? throw new InvalidDataException("serverconfig.xml has no <Server> element.");

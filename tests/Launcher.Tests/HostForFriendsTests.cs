@@ -35,9 +35,7 @@ public class HostForFriendsTests : IDisposable
         Assert.Equal(new HostForFriends.State(true, 10330, 10430, true, true), HostForFriends.Read(_runtime));
 
         HostForFriends.Disable(_runtime);
-        var server = XDocument.Load(Config).Root!.Element("Server")!;
-        Assert.Equal(("127.0.0.1", "False", "SQLITE"), (server.Element("IP")!.Value, server.Element("EnableUPnP")!.Value, server.Element("DBType")!.Value));
-        Assert.Equal(new HostForFriends.State(false, 10330, 10430, true, false), HostForFriends.Read(_runtime));
+        Assert.Equal(LocalConfig, File.ReadAllText(Config));
     }
 
     [Fact]
