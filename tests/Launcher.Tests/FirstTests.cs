@@ -1,4 +1,3 @@
-using System.Data.SQLite;
 using System.Net;
 using System.Net.Sockets;
 using OfflineDaoc.Launcher.Updates;
@@ -95,7 +94,7 @@ public class FirstTests : IDisposable
     public void LivingServerSettingsRoundTripThroughTheWorld()
     {
         string world = Path.Combine(_dir, "world.db");
-        Sql(world, "CREATE TABLE ServerProperty (ServerProperty_ID TEXT, Category TEXT, `Key` TEXT UNIQUE, Description TEXT, DefaultValue TEXT, Value TEXT, LastTimeRowUpdated TEXT)");
+        TestFiles.Sql(world, "CREATE TABLE ServerProperty (ServerProperty_ID TEXT, Category TEXT, `Key` TEXT UNIQUE, Description TEXT, DefaultValue TEXT, Value TEXT, LastTimeRowUpdated TEXT)");
         var changed = SocialExpansionSettings.Recommended with { GuildSharePercent = 35, ScheduleMode = "session", LivingLeeroy = false };
         changed.Save(world, null, () => true);
         var problems = new List<string>();
@@ -142,7 +141,7 @@ public class FirstTests : IDisposable
     public void HeraldPageShowsTheWorld()
     {
         string world = Path.Combine(_dir, "world.db");
-        Sql(world, """
+        TestFiles.Sql(world, """
             CREATE TABLE Guild (GuildID TEXT, GuildName TEXT, Realm INT, RealmPoints INT, MeritPoints INT, IsStartingGuild INT);
             INSERT INTO Guild VALUES ('g1', 'Knights <of> Dawn', 1, 500, 20, 0), ('g0', 'Starters', 1, 0, 0, 1);
             CREATE TABLE VELTALORCharacters (Name TEXT, Realm INT, Class INT, Level INT, RealmPoints INT, GuildID TEXT);
@@ -162,13 +161,5 @@ public class FirstTests : IDisposable
         Assert.Contains("Scabbard of Excalibur <span class=\"muted\">captured from Albion", html);
         Assert.Contains("No realm events recorded yet.", html);
         Assert.Throws<InvalidOperationException>(() => HeraldPage.Build(Path.Combine(_dir, "missing.db"), "", DateTime.Now));
-    }
-
-    private static void Sql(string database, string sql)
-    {
-        using var connection = new SQLiteConnection("Data Source=" + database + ";Pooling=False");
-        connection.Open();
-        using var command = new SQLiteCommand(sql, connection);
-        command.ExecuteNonQuery();
     }
 }

@@ -15,13 +15,6 @@ public class HostForFriendsTests : IDisposable
     public HostForFriendsTests() => Directory.CreateDirectory(Path.GetDirectoryName(Config)!);
     public void Dispose() => Directory.Delete(_runtime, true);
 
-    internal static string Top()
-    {
-        var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(folder.FullName, "stubs", "Stubs.csproj"))) folder = folder.Parent!;
-        return folder.FullName;
-    }
-
     [Fact]
     public void HostingAndInternetModeRewriteTheServerConfigAfterABackup()
     {
@@ -100,7 +93,7 @@ public class HostForFriendsTests : IDisposable
 
     void RunScript(string text, string rules)
     {
-        string script = Path.Combine(_runtime, "host-for-friends-firewall.cmd"), path = Path.Combine(Top(), "stubs", "path");
+        string script = Path.Combine(_runtime, "host-for-friends-firewall.cmd"), path = Path.Combine(TestFiles.Top(), "stubs", "path");
         File.WriteAllText(script, text);
         var start = new ProcessStartInfo(Path.Combine(path, "cmd.exe")) { UseShellExecute = false, Arguments = $"/c \"{script}\"" };
         start.Environment["PATH"] = path + Path.PathSeparator + start.Environment["PATH"];
@@ -120,11 +113,8 @@ public class HostForFriendsRouterTests
     [InlineData("192.168.1.20", false, "private")]
     public void CheckRouterAsksTheRouterForItsInternetAddress(string internet, bool usable, string says)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "router-" + Guid.NewGuid().ToString("N")), built = Path.Combine(HostForFriendsTests.Top(), "stubs", "bin", "Debug", "net10.0");
-        Directory.CreateDirectory(folder);
-        foreach (string file in new[] { "Stubs.dll", "Stubs.deps.json", "Stubs.runtimeconfig.json" }) File.Copy(Path.Combine(built, file), Path.Combine(folder, file));
-        File.Copy(Path.Combine(built, "Stubs"), Path.Combine(folder, "router"));
-        using var router = Process.Start(new ProcessStartInfo(Path.Combine(folder, "router")) { UseShellExecute = false, RedirectStandardOutput = true, Arguments = internet + " 127.0.0.1:0" })!;
+        string folder = Path.Combine(Path.GetTempPath(), "router-" + Guid.NewGuid().ToString("N"));
+        using var router = Process.Start(new ProcessStartInfo(TestFiles.StandIn(folder, "router")) { UseShellExecute = false, RedirectStandardOutput = true, Arguments = internet + " 127.0.0.1:0" })!;
         try
         {
             var check = WithSsdp(router.StandardOutput.ReadLine()!.Substring("SSDP ".Length));

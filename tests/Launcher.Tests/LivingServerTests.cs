@@ -11,7 +11,7 @@ public class LivingServerTests : IDisposable
     public LivingServerTests()
     {
         _world = Path.Combine(_dir, "opendaoc.sqlite3.db");
-        Sql("""
+        TestFiles.Sql(_world, """
             CREATE TABLE ServerProperty (ServerProperty_ID TEXT, Category TEXT, `Key` TEXT NOT NULL UNIQUE, Description TEXT,
                 DefaultValue TEXT, Value TEXT, LastTimeRowUpdated TEXT);
             INSERT INTO ServerProperty (ServerProperty_ID, Category, `Key`, Description, DefaultValue, Value) VALUES
@@ -51,7 +51,7 @@ public class LivingServerTests : IDisposable
     [Fact]
     public void ABadStoredValueIsListedAndRepairedByTheNextSave()
     {
-        Sql("INSERT INTO ServerProperty (`Key`, Value) VALUES ('bot_guild_min_level', '60'), ('bot_living_grats', 'yes')");
+        TestFiles.Sql(_world, "INSERT INTO ServerProperty (`Key`, Value) VALUES ('bot_guild_min_level', '60'), ('bot_living_grats', 'yes')");
         var problems = new List<string>();
         var problemKeys = new HashSet<string>();
         var loaded = SocialExpansionSettings.Load(_world, problems, problemKeys);
@@ -93,13 +93,6 @@ public class LivingServerTests : IDisposable
         while (reader.Read())
             rows.Add(reader.GetString(0) + "=" + reader.GetString(1));
         return rows;
-    }
-
-    private void Sql(string sql)
-    {
-        using var connection = Open();
-        using var command = new SQLiteCommand(sql, connection);
-        command.ExecuteNonQuery();
     }
 
     private SQLiteConnection Open()

@@ -55,28 +55,23 @@ public class MainWindowTests : IDisposable
     /// <summary>The server stand-in copied into the folder as CoreServer.exe, started, and listening on a free loopback port.</summary>
     private static Process StartServer(string folder)
     {
-        string build = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-        string configuration = Path.GetFileName(Path.GetDirectoryName(build))!;
-        string stubs = Path.GetFullPath(Path.Combine(build, "..", "..", "..", "..", "..", "stubs", "bin", configuration, "net10.0"));
+        string server = TestFiles.StandIn(folder, "CoreServer.exe");
         Directory.CreateDirectory(Path.Combine(folder, "config"));
-        File.Copy(Path.Combine(stubs, "Stubs"), Path.Combine(folder, "CoreServer.exe"));
-        foreach (string file in new[] { "Stubs.dll", "Stubs.runtimeconfig.json", "Stubs.deps.json" })
-            File.Copy(Path.Combine(stubs, file), Path.Combine(folder, file));
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         int port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
         File.WriteAllText(Path.Combine(folder, "config", "serverconfig.xml"), $"<root><Server><IP>127.0.0.1</IP><Port>{port}</Port></Server></root>");
-        var server = Process.Start(new ProcessStartInfo(Path.Combine(folder, "CoreServer.exe")) { UseShellExecute = false, WorkingDirectory = folder })!;
+        var started = Process.Start(new ProcessStartInfo(server) { UseShellExecute = false, WorkingDirectory = folder })!;
         for (var until = DateTime.UtcNow.AddSeconds(20); ; Thread.Sleep(100))
         {
             try
             {
                 using var client = new TcpClient();
                 client.Connect(IPAddress.Loopback, port);
-                return server;
+                return started;
             }
-            catch (SocketException) when (DateTime.UtcNow < until && !server.HasExited)
+            catch (SocketException) when (DateTime.UtcNow < until && !started.HasExited)
             {
             }
         }

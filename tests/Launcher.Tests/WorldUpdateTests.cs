@@ -14,14 +14,6 @@ public sealed class WorldUpdateTests : IDisposable
     public WorldUpdateTests() => Directory.CreateDirectory(Path.Combine(runtime, "data"));
     public void Dispose() => Directory.Delete(runtime, true);
 
-    static void Sql(string database, string sql)
-    {
-        using var c = new SQLiteConnection("Data Source=" + database + ";Pooling=False");
-        c.Open();
-        using var cmd = new SQLiteCommand(sql, c);
-        cmd.ExecuteNonQuery();
-    }
-
     static long Count(string database, string sql)
     {
         using var c = new SQLiteConnection("Data Source=" + database + ";Pooling=False;Read Only=True");
@@ -48,7 +40,7 @@ public sealed class WorldUpdateTests : IDisposable
     [Fact]
     public void PrepareMakesTheWorldBacksItUpAndAppliesEachStepOnce()
     {
-        Sql(Data(WorldUpdates.CleanWorld), "CREATE TABLE Keep (Name TEXT)");
+        TestFiles.Sql(Data(WorldUpdates.CleanWorld), "CREATE TABLE Keep (Name TEXT)");
         Steps(("1.0.1", "INSERT INTO Keep VALUES ('Dun Bolg')"), ("1.0.2", "CREATE TABLE offline_release_notes (Note TEXT)"));
 
         var said = WorldUpdates.Prepare(runtime);
@@ -74,7 +66,7 @@ public sealed class WorldUpdateTests : IDisposable
     [InlineData(true)]
     public void ADamagedStepStopsTheRunWithTheWorldUntouched(bool sqlFails)
     {
-        Sql(World, "CREATE TABLE Keep (Name TEXT)");
+        TestFiles.Sql(World, "CREATE TABLE Keep (Name TEXT)");
         // A failing step's first statement must be rolled back with the rest.
         Steps(("1.0.1", sqlFails ? "INSERT INTO Keep VALUES ('Dun Bolg'); INSERT INTO NoSuchTable VALUES (1)" : "INSERT INTO Keep VALUES ('Dun Bolg')"),
             ("1.0.2", "INSERT INTO Keep VALUES ('Dun Ailinne')"));
@@ -122,7 +114,7 @@ public sealed class WorldUpdateTests : IDisposable
     [Fact]
     public void TheHeraldPageListsTheRealmEvents()
     {
-        Sql(World, "CREATE TABLE Keep (Name TEXT, Realm INTEGER, OriginalRealm INTEGER, Level INTEGER, ClaimedGuildName TEXT)");
+        TestFiles.Sql(World, "CREATE TABLE Keep (Name TEXT, Realm INTEGER, OriginalRealm INTEGER, Level INTEGER, ClaimedGuildName TEXT)");
 
         var html = HeraldPage.Build(World, Records(), DateTime.Now);
 
