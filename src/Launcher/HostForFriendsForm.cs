@@ -47,7 +47,8 @@ internal sealed class HostForFriendsForm : Form
     ShowFirewallState();
     if(_current.Internet)
     { var asked=_current;var check=await Task.Run(()=>HostForFriends.CheckRouter(asked));
-      if(IsDisposed)return;
+      // A newer refresh (internet mode toggled meanwhile) has replaced _current; its own check decides.
+      if(IsDisposed||!ReferenceEquals(asked,_current))return;
       _routerCheck=check;_router.Text=check.Message;_router.ForeColor=check.Usable?DaocTheme.Success:DaocTheme.Danger;UpdateCopyButton();
     }
   }

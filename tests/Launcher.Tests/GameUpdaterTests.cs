@@ -74,6 +74,19 @@ public sealed class GameUpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task AStateFileWithoutItsListsIsPlannedAndInstalledOver()
+    {
+        Publish("1", Pack("docs", "web", "runtime/docs/a.txt=A"));
+        File.WriteAllText(Path.Combine(Game, GameUpdater.StateFile), "{\"version\": \"1\"}");
+
+        GameUpdater updater = Updater();
+        await InstallAsync(updater);
+
+        Assert.Equal("A", Text("runtime/docs/a.txt"));
+        Assert.Equal(new[] { "docs" }, updater.State.Packs.Keys);
+    }
+
+    [Fact]
     public async Task ChangedContentReplacesFilesAndRemovesOnlyTrueOrphans()
     {
         Publish("1", Pack("docs", "web", "runtime/docs/a.txt=A", "runtime/old/b.txt=B", "runtime/moved.txt=M"),

@@ -365,6 +365,7 @@ internal sealed class UpdateForm : Form
         _activity.Text = Lang.T("Suche die heruntergeladenen Teile…", "Looking for the downloaded parts…");
 
         Dictionary<string, List<GameUpdater.LocalPack>> found;
+        string? error = null;
         try
         {
             found = await Task.Run(() => _updater.FindLocalPacks(plan.Install));
@@ -372,7 +373,7 @@ internal sealed class UpdateForm : Form
         catch (Exception ex)
         {
             found = [];
-            _activity.Text = ex.Message;
+            error = ex.Message;
         }
 
         // A scan that finished after a newer scan started, after a download began, or after the
@@ -391,7 +392,8 @@ internal sealed class UpdateForm : Form
         }
         else
         {
-            _activity.Text = GameUpdater.MissingPacksException.Describe(missing);
+            // A failed scan shows its cause instead of the parts it could not look for.
+            _activity.Text = error ?? GameUpdater.MissingPacksException.Describe(missing);
             _activity.ForeColor = DaocTheme.GoldLight;
         }
         _go.Enabled = fits && missing.Length == 0;
@@ -443,7 +445,7 @@ internal sealed class UpdateForm : Form
         Progress<GameUpdater.Progress> progress = new(p =>
         {
             // Progress<T> posts reports to the UI thread asynchronously, so a report can arrive
-            // after the result is in and would overwrite the final figures.
+            // after the result, a pause or an error is in and would overwrite what that shows.
             if (finished)
             {
                 return;
@@ -488,6 +490,7 @@ internal sealed class UpdateForm : Form
         }
         catch (OperationCanceledException)
         {
+            finished = true;
             _running = null;
             _state.Text = Lang.T("Angehalten. Beim nächsten Start geht der Download weiter.", "Paused. The download continues next time.");
             _state.ForeColor = DaocTheme.GoldLight;
@@ -498,6 +501,7 @@ internal sealed class UpdateForm : Form
         }
         catch (GameUpdater.MissingPacksException ex)
         {
+            finished = true;
             _running = null;
             _state.Text = Lang.T("Es fehlen noch heruntergeladene Teile.", "Some downloaded parts are still missing.");
             _state.ForeColor = DaocTheme.GoldLight;
@@ -509,6 +513,7 @@ internal sealed class UpdateForm : Form
         }
         catch (Exception ex)
         {
+            finished = true;
             _running = null;
             _state.Text = Lang.T("Das hat nicht geklappt. Nochmal versuchen setzt dort fort, wo es aufgehört hat.", "That didn't work. Trying again continues where it stopped.");
             _state.ForeColor = DaocTheme.Danger;
