@@ -1,8 +1,7 @@
 using System.Net.Sockets;
 
 /// <summary>
-/// Stand-in for the game client's connect.exe and for the new client's runtime OfflineDAoC.exe
-/// (issue 3).
+/// Stand-in for the game client's connect.exe and for the new client's runtime OfflineDAoC.exe.
 /// </summary>
 static class Client
 {

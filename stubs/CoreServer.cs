@@ -5,7 +5,7 @@ using System.Text;
 using System.Xml.Linq;
 
 /// <summary>
-/// Stand-in for the game server, CoreServer.exe (issue 3). Listens on the IP and Port of
+/// Stand-in for the game server, CoreServer.exe. Listens on the IP and Port of
 /// config/serverconfig.xml in its own folder and takes logins: "LOGIN &lt;account&gt; &lt;password&gt;".
 /// An account is made at its first login (kept in accounts.txt), later logins need its password.
 /// Each login and its answer are appended to logins.log. Runs until it is stopped.

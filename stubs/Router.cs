@@ -3,7 +3,7 @@ using System.Net.Sockets;
 using System.Text;
 
 /// <summary>
-/// Stand-in for a home router's UPnP (issue 6). Usage: router &lt;internet address&gt; &lt;loopback address:port&gt;.
+/// Stand-in for a home router's UPnP. Usage: router &lt;internet address&gt; &lt;loopback address:port&gt;.
 /// Answers SSDP searches for the gateway on the given loopback address and port (port 0 picks one;
 /// the first line printed is "SSDP address:port"), and serves over HTTP on loopback its device
 /// description and the GetExternalIPAddress action of its WANIPConnection service, which reports

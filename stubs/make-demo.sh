@@ -23,7 +23,7 @@ stand=$here/bin/Debug/net10.0
 runtime=$game/runtime
 mkdir -p "$runtime"
 
-# --- the launcher, the server, the world and the client (issue 3)
+# --- the launcher, the server, the world and the client
 # stand_in <folder> <name>: the native stand-in program copied in as <name>, with what it runs on.
 stand_in() {
     mkdir -p "$1"
@@ -55,7 +55,7 @@ if $new_client; then
     [ -f "$game/new-client/godot/project.godot" ] || echo "; Placeholder for the new client's Godot project (see stubs/)." > "$game/new-client/godot/project.godot"
 fi
 
-# --- world updates and realm events (issue 9)
+# --- world updates and realm events
 # Two world update steps in the list's format 1 (WorldUpdates.Load), each with its SHA-256.
 updates=$runtime/world-updates
 mkdir -p "$updates"
@@ -81,7 +81,7 @@ mkdir -p "$runtime/server"
     'Dragon hunt at Dartmoor' Albion Victory 2025-03-06T18:00:00Z \
     'Defence of Nottmoor' Midgard Running 2025-03-07T21:30:00Z > "$runtime/server/realm-events.txt"
 
-# --- the update source (issue 7)
+# --- the update source
 # runtime/update-source.txt names a local update folder (file: address), <game>/updates: a manifest
 # and pack zips of small runtime files, made once; --changed publishes version 2 there.
 source=$game/updates
@@ -128,7 +128,7 @@ EOF
 fi
 echo "file://$source/manifest.json" > "$runtime/update-source.txt"
 
-# --- the modern client profile, only with --modern (issue 8)
+# --- the modern client profile, only with --modern
 # A stand-in "player's client" outside the game folder, this game's client patch (client-patch.json:
 # edits game.dll, ships data/classes.ini from client-patch/) and modern-client.json, whose hashes,
 # paths and port agree with them and with serverconfig.xml. The connector is the client stand-in.

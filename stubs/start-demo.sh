@@ -9,7 +9,7 @@ dotnet build "$top/OfflineDaoc.slnx" -v q -nologo >/dev/null
 [ -d "$game/runtime" ] || "$here/make-demo.sh" "$game"
 export PATH="$here/path:$PATH"
 
-# --- the router stand-in (issue 6): a UPnP router on a loopback port with a documentation
+# --- the router stand-in: a UPnP router on a loopback port with a documentation
 # address as its internet address; stopped when the launcher exits. netsh keeps its rules in the game folder.
 mkdir -p "$game/router"
 cp "$here/bin/Debug/net10.0/"Stubs.{dll,deps.json,runtimeconfig.json} "$game/router/"
