@@ -32,9 +32,9 @@ public static class JoinFriend
     public static bool TryParseHost(string text, out IPAddress address, out string error)
     {
         text = text.Trim();
-        bool parsed = IPAddress.TryParse(text, out IPAddress? parsed_address);
-        if (!parsed || parsed_address is null || parsed_address.AddressFamily != AddressFamily.InterNetwork
-            || !string.Equals(parsed_address.ToString(), text, StringComparison.Ordinal))
+        bool parsed = IPAddress.TryParse(text, out IPAddress? parsedAddress);
+        if (!parsed || parsedAddress is null || parsedAddress.AddressFamily != AddressFamily.InterNetwork
+            || !string.Equals(parsedAddress.ToString(), text, StringComparison.Ordinal))
         {
             // The out value must be assigned, so callers should go by the return value, not by
             // address.
@@ -44,13 +44,13 @@ public static class JoinFriend
         }
         // This fires for 0.x, multicast and link-local too, even though the message names only
         // this PC.
-        if (!IsAllowedHost(parsed_address))
+        if (!IsAllowedHost(parsedAddress))
         {
             address = IPAddress.None;
             error = "Use the host's Tailscale, home-network or internet address, not this PC's own.";
             return false;
         }
-        address = parsed_address;
+        address = parsedAddress;
         error = "";
         return true;
     }
@@ -65,7 +65,7 @@ public static class JoinFriend
     /// A password: printable ASCII, one to twenty characters.
     /// </summary>
     public static bool IsValidPassword(string password) =>
-        password.Length is >= 1 and <= 20 && password.All(character => character is >= (char)32 and <= (char)126);
+        password.Length is >= 1 and <= 20 && password.All(character => character is >= ' ' and <= '~');
 
     /// <summary>
     /// Whether the host answers: a TCP connect to its address on the given port.
