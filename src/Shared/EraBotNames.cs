@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace OfflineDaoc.Shared;
 
-// Era and faction flavoured plausible-player names for the population botnet.
+// Era and faction flavoured plausible-player names for the population bots.
 public static partial class EraBotNames {
     public static Style PickStyle(Random random) {
         var roll = random.Next(100);
@@ -98,9 +98,8 @@ public static partial class EraBotNames {
         sb.Append(onset);
         if (!EndsWithVowel(onset)) sb.Append(Pick(Vowels, random));
         var roll = random.Next(20);
-        // With 20 rolls, MaxLength sets the split between one and two middle syllables; rolls 0-2
-        // give none.
-        var middles = roll < 3 ? 0 : roll < MaxLength ? 1 : 2;
+        // Of 20 rolls, 0-2 give no middle syllable, 3-17 one and 18-19 two.
+        var middles = roll < 3 ? 0 : roll < 18 ? 1 : 2;
         for (var index = 0; index < middles; index += 1) {
             sb.Append(Pick(Middles, random));
             sb.Append(Pick(Vowels, random));
