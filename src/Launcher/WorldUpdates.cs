@@ -68,7 +68,7 @@ public static class WorldUpdates
         // with the world untouched.
         foreach (var s in pending)
         {
-            var f = Path.Combine(runtime, "world-updates", s.File);
+            var f = Path.Combine(runtime, Folder, s.File);
             if (!File.Exists(f) || !Hash(f).Equals(s.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException($"The world update {s.File} is missing or damaged. Extract the whole release again.");
         }
