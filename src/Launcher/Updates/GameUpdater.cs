@@ -78,7 +78,7 @@ public sealed partial class GameUpdater
         /// <summary>Shortens a longer name to the part number: "Teil 3 von 7" -> "Teil 3".</summary>
         public static string ShortPart(string part)
         {
-            var m = System.Text.RegularExpressions.Regex.Match(part,
+            var m = Regex.Match(part,
                 Lang.German ? @"^(Teil \d+)" : @"\((Part \d+)");
             return m.Success ? m.Groups[1].Value : part;
         }
@@ -214,8 +214,8 @@ public sealed partial class GameUpdater
         // addresses are taken from those.
         if (manifest.Sources.TryGetValue(source, out var url) && !IsOffline(manifest, source))
             urls.Add(url);
-        if (manifest.Fallbacks?.TryGetValue(source, out var urls2) == true)
-            urls.AddRange(urls2.Where(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase)
+        if (manifest.Fallbacks?.TryGetValue(source, out var fallbacks) == true)
+            urls.AddRange(fallbacks.Where(u => u.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                                            && !urls.Contains(u)));
         return urls;
     }
@@ -409,9 +409,9 @@ public sealed partial class GameUpdater
         {
             if (what != null) activity = what;
             // Interlocked.Read because done is a long updated from several threads at once.
-            var done2 = Interlocked.Read(ref done);
-            progress.Report(new Progress(done2, total, packsDone, plan.Install.Length,
-                activity, done2 / Math.Max(1.0, started.Elapsed.TotalSeconds)));
+            var doneNow = Interlocked.Read(ref done);
+            progress.Report(new Progress(doneNow, total, packsDone, plan.Install.Length,
+                activity, doneNow / Math.Max(1.0, started.Elapsed.TotalSeconds)));
         }
 
         async Task InstallOneAsync(PackInfo pack)
@@ -424,7 +424,7 @@ public sealed partial class GameUpdater
 
         async Task InstallOneCoreAsync(PackInfo pack)
         {
-            var (zip, oneuse) = await DownloadAsync(plan.Manifest, pack, downloads,
+            var (zip, oneUse) = await DownloadAsync(plan.Manifest, pack, downloads,
                 local.GetValueOrDefault(pack.File) ?? new List<LocalPack>(),
                 n => { Interlocked.Add(ref done, n); Report(); }, what => Report(what), ct);
 
@@ -439,7 +439,7 @@ public sealed partial class GameUpdater
             finally { extractLock.Release(); }
             // Only a zip fetched for this single use is deleted; local copies the player keeps are
             // left in place.
-            if (oneuse)
+            if (oneUse)
                 File.Delete(zip);
             Interlocked.Increment(ref packsDone);
             Report(Lang.T("Fertig: ", "Done: ") + pack.Id);
