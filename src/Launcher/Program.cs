@@ -127,9 +127,9 @@ internal static class Program
         if (args.Length == 1 && args[0] == "--new-client" && !MainForm.IsNewClientFolder(AppContext.BaseDirectory))
         {
             // The parent of the server root holds the new-client folder.
-            string saves = Path.GetFullPath(Path.Combine(MainForm.ServerRootFor(AppContext.BaseDirectory), ".."));
-            string newRuntime = Path.Combine(saves, "new-client", "runtime", "OfflineDAoC.exe");
-            if (File.Exists(newRuntime) && File.Exists(Path.Combine(saves, "new-client", "godot", "project.godot")))
+            string gameRoot = Path.GetFullPath(Path.Combine(MainForm.ServerRootFor(AppContext.BaseDirectory), ".."));
+            string newRuntime = Path.Combine(gameRoot, "new-client", "runtime", "OfflineDAoC.exe");
+            if (File.Exists(newRuntime) && File.Exists(Path.Combine(gameRoot, "new-client", "godot", "project.godot")))
             {
                 Process.Start(new ProcessStartInfo(newRuntime) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(newRuntime)! });
                 return;
