@@ -249,14 +249,13 @@ public static class HeraldPage
             events = new List<RealmEventRecord>();
         }
 
-        return Render(nowLocal, characters, guilds, botGuild, keeps, relics, firsts, wanted, events);
+        return Render(nowLocal, characters, guilds, keeps, relics, firsts, wanted, events);
     }
 
     private static string Render(
         DateTime now,
         List<Character> characters,
         Dictionary<string, (string Name, int Realm, long RealmPoints, long Merit)> guilds,
-        Dictionary<long, string> botGuild,
         List<(string Name, int Realm, int Original, int Level, string Claimed)> keeps,
         List<(int Realm, int Original, int Type, string Captured)> relics,
         List<(string Title, int Realm, string Name, string ClassName, string AchievedUtc)> firsts,
