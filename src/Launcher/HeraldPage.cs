@@ -73,11 +73,11 @@ public static class HeraldPage
         // Scan from the top for the highest level whose threshold the total reaches. The loop
         // stops before index 0 because indexes 0 and 1 both start at 0 points. Any positive total
         // below 25 therefore ends at index 1, so 10 points gives "RR1L1".
-        for (var a = RealmPointsForLevel.Length - 1; a > 0; a--)
+        for (var index = RealmPointsForLevel.Length - 1; index > 0; index--)
         {
-            if (RealmPointsForLevel[a] <= realmPoints)
+            if (RealmPointsForLevel[index] <= realmPoints)
             {
-                level = a;
+                level = index;
                 break;
             }
         }
