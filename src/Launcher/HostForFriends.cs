@@ -36,7 +36,7 @@ public static class HostForFriends
     public static State Read(string runtime)
     {
         var server = Server(XDocument.Load(ConfigPath(runtime)));
-        return new(server.Element("IP")?.Value.Trim() == AllAddresses, Port(server, "Port", 10300), Port(server, "UdpPort", 10400),
+        return new(server.Element("IP")?.Value.Trim() == AllAddresses, Port(server, "Port", JoinClient.ClassicLoginPort), Port(server, "UdpPort", 10400),
             Switch(server, "DetectRegionIP", true), Switch(server, "EnableUPnP", false));
     }
     public static void Enable(string runtime)
