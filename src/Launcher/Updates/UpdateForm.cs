@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using OfflineDaoc.Launcher;
 
 namespace OfflineDaoc.Launcher.Updates;
 
