@@ -162,8 +162,8 @@ public sealed record SocialExpansionSettings
         // The context is a struct passed by ref, but it holds references, so every Problem call
         // adds to the caller's own list and set.
         var load = new ParseContext { problems = problems, problemKeys = problemKeys, stored = stored };
-         // Defaults supplies the value for every key that is missing or blank.
-         var defaults = Defaults;
+        // Defaults supplies the value for every key that is missing or blank.
+        var defaults = Defaults;
 
         var share = defaults.GuildSharePercent;
         if (stored.TryGetValue("bot_guild_share", out var rawShare) && !string.IsNullOrWhiteSpace(rawShare))
