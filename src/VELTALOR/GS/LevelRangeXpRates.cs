@@ -9,7 +9,7 @@ namespace VELTALOR.GS;
 /// </summary>
 public static class LevelRangeXpRates
 {
-public readonly record struct LevelRange(int FirstLevel, int LastLevel, double Rate) : IEquatable<LevelRange>
+public readonly record struct LevelRange(int FirstLevel, int LastLevel, double Rate)
 {
 /// <summary>
 /// The first level the rate applies to.
