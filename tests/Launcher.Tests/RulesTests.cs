@@ -5,8 +5,8 @@ using VELTALOR.GS;
 
 namespace OfflineDaoc.Launcher.Tests;
 
-/// <summary>The rules the launcher's jobs rest on that were there before the first build.</summary>
-public class FirstTests : IDisposable
+/// <summary>The rules the launcher's jobs rest on.</summary>
+public class RulesTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid().ToString("N"))).FullName;
 
